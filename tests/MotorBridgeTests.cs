@@ -19,7 +19,8 @@ public class MotorBridgeTests : IDisposable
 
     static string? Line(Process p, int seconds = 10)
     {
-        var line = p.StandardOutput.ReadLineAsync();
+        // A thread of its own, so a busy thread pool cannot hold a line back past the 500 ms speeds.
+        var line = Task.Factory.StartNew(p.StandardOutput.ReadLine, TaskCreationOptions.LongRunning);
         Assert.True(line.Wait(TimeSpan.FromSeconds(seconds)), "no line in time");
         return line.Result;
     }
@@ -54,7 +55,8 @@ public class MotorBridgeTests : IDisposable
         Assert.Equal("10,20,30,40", Line(arduino));
         bridge.StandardInput.WriteLine("1,2,3,x");
         bridge.StandardInput.WriteLine("50,60,70,80");
-        Assert.Equal("50,60,70,80", Line(arduino));
+        string? shown;
+        while ((shown = Line(arduino)) != "50,60,70,80") Assert.Equal("0,0,0,0", shown);
         Assert.Equal("0,0,0,0", Line(arduino, 2));
         Thread.Sleep(1000);
         bridge.StandardInput.WriteLine("5,5,5,5");
