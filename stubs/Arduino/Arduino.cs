@@ -9,9 +9,9 @@ using System.Text;
 using Microsoft.Win32.SafeHandles;
 class Arduino
 {
-[DllImport("libc", SetLastError = true)] private static extern int posix_openpt(int flags);
-[DllImport("libc", SetLastError = true)] private static extern int grantpt(int fd);
-[DllImport("libc", SetLastError = true)] private static extern int unlockpt(int fd);
+[DllImport("libc")] private static extern int posix_openpt(int flags);
+[DllImport("libc")] private static extern int grantpt(int fd);
+[DllImport("libc")] private static extern int unlockpt(int fd);
 [DllImport("libc")] private static extern IntPtr ptsname(int fd);
 private static FileStream held;
 private static byte Crc(byte[] bytes)
