@@ -36,8 +36,8 @@ return (byte)c;
     }
 private static byte[] Send(byte[] payload, int expected, bool line)
     {
-byte name = seq;
-List<byte> body = new List<byte>(); body.Add(name); body.Add((byte)payload.Length); body.AddRange(payload);
+byte sequence = seq;
+List<byte> body = new List<byte>(); body.Add(sequence); body.Add((byte)payload.Length); body.AddRange(payload);
 // The frame is two 1 bytes, then sequence, length and payload, then a checksum over sequence,
 // length and payload only.
 List<byte> packet = new List<byte>(); packet.Add(1); packet.Add(1); packet.AddRange(body); packet.Add(Crc(body.ToArray()));
@@ -56,7 +56,7 @@ if (b == 3)
 {
 // The acknowledgement must echo this packet's sequence number. Any other value aborts the
 // exchange.
-if (port.ReadByte() != name) throw new Exception("Onverwacht antwoord van controller");
+if (port.ReadByte() != sequence) throw new Exception("Onverwacht antwoord van controller");
 confirmed = true;
 }
 else if (b == 4)
@@ -91,7 +91,7 @@ if (confirmed && (line ? data.Contains(10) : data.Count >= expected))
 {
     // The sequence number advances only after a complete reply. It wraps from 128 back to 0, so
     // the starting value 255 is used only for the first packet after a reset.
-    seq = name > 127 ? (byte)0 : (byte)(name + 1); return data.ToArray();
+    seq = sequence > 127 ? (byte)0 : (byte)(sequence + 1); return data.ToArray();
 }
     }
 throw new Exception("Geen tijdige bevestiging van controller");
@@ -141,16 +141,16 @@ if (args.Length < 1 || !Regex.IsMatch(args[0], "^COM[1-9][0-9]{0,3}$")) throw ne
 port = new SerialPort(args[0], 115200, Parity.None, 8, StopBits.One); port.ReadTimeout = 100; port.WriteTimeout = 200; port.DtrEnable = false; port.RtsEnable = false;
 // Bytes that arrived during the wait are discarded so they are not read as replies.
 port.Open(); Thread.Sleep(1800); port.DiscardInBuffer();
-string ready = ""; Exception failed = null;
+string firmware = ""; Exception failed = null;
 foreach (int rate in new int[] { 115200, 19200 })
 {
 // Each baud rate attempt starts clean: old bytes are dropped and the sequence is reset to 255.
 port.BaudRate = rate; Thread.Sleep(500); port.DiscardInBuffer(); seq = 255;
-try { ready = Encoding.ASCII.GetString(Send(Cmd("1 "), 1, false)); failed = null; break; }
+try { firmware = Encoding.ASCII.GetString(Send(Cmd("1 "), 1, false)); failed = null; break; }
 catch (Exception err) { failed = err; }
 }
 if (failed != null) throw new Exception("Arduino antwoordt niet op 115200 of 19200 baud");
-if (ready != "j") throw new Exception("Dit type Arduino-firmware wordt nog niet ondersteund");
+if (firmware != "j") throw new Exception("Dit type Arduino-firmware wordt nog niet ondersteund");
 string device = Encoding.ASCII.GetString(Send(Cmd("N"), 0, true)).Trim();
 string identity = Encoding.ASCII.GetString(Send(Cmd("I"), 0, true)).Trim();
 if (args.Length > 1 && args[1].Length > 0 && args[1] != identity) throw new Exception("Andere controller aangesloten; kies opnieuw de verbinding");
