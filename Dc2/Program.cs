@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
 class Program
 {
- [StructLayout(LayoutKind.Sequential)] struct Caps{public ushort Usage,UsagePage,Input,Output,Feature;[MarshalAs(UnmanagedType.ByValArray,SizeConst=17)]public ushort[]Reserved;public ushort A,B,C,D,E,F,G,H,I,J;}
+ [StructLayout(LayoutKind.Sequential)] struct Caps{public ushort Usage,UsagePage,Input,Output,Feature;[MarshalAs(UnmanagedType.ByValArray,SizeConst=17)]public ushort[]Reserved;public ushort NumberLinkCollectionNodes,NumberInputButtonCaps,NumberInputValueCaps,NumberInputDataIndices,NumberOutputButtonCaps,NumberOutputValueCaps,NumberOutputDataIndices,NumberFeatureButtonCaps,NumberFeatureValueCaps,NumberFeatureDataIndices;}
  [StructLayout(LayoutKind.Sequential)] struct Interface{public int Size;public Guid Guid;public int Flags;public nint Reserved;}
  [DllImport("hid.dll")]static extern void HidD_GetHidGuid(out Guid guid);
  [DllImport("hid.dll")]static extern bool HidD_GetPreparsedData(SafeFileHandle h,out nint p);
@@ -31,7 +31,7 @@ class Program
   if(!HidD_GetPreparsedData(h,out var pre)){h.Dispose();throw new Exception("DC2-descriptor ontbreekt");}
   // 0x110000 is the success status. The input and output report lengths must be exactly 57 and 65
   // before any read or write is trusted.
-  try{var caps=HidP_GetCaps(pre,out var c);if(caps!=0x110000||c.Input!=57||c.Output!=65){h.Dispose();throw new Exception("Onbekende DC2-interface; schrijven geblokkeerd");}}finally{HidD_FreePreparsedData(pre);}
+  try{var status=HidP_GetCaps(pre,out var caps);if(status!=0x110000||caps.Input!=57||caps.Output!=65){h.Dispose();throw new Exception("Onbekende DC2-interface; schrijven geblokkeerd");}}finally{HidD_FreePreparsedData(pre);}
   return h;
  }
  static async Task<byte[]> Read(FileStream s)
